@@ -103,8 +103,12 @@ namespace DRAVEVIO.Robotics.Tps.Tests {
             Pump(() => false, 50);
         }
 
+        private static IEnumerable<Control> All(Control control) {
+            return new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(All));
+        }
+
         private static string Texts(Control control) {
-            return control.Text + "\n" + string.Join("\n", control.Controls.Cast<Control>().Select(Texts));
+            return string.Join("\n", All(control).Select(c => c.Text));
         }
 
         private Form[] Boxes(string key) {
@@ -117,11 +121,7 @@ namespace DRAVEVIO.Robotics.Tps.Tests {
         }
 
         private void Click(Form box, string key) {
-            Control[] all = box.Controls.Cast<Control>().ToArray();
-            while (!all.OfType<Button>().Any(b => b.Text == _tpsRM.GetString(key))) {
-                all = all.SelectMany(control => control.Controls.Cast<Control>()).ToArray();
-            }
-            all.OfType<Button>().First(b => b.Text == _tpsRM.GetString(key)).PerformClick();
+            All(box).OfType<Button>().First(button => button.Text == _tpsRM.GetString(key)).PerformClick();
             Pump(() => false, 50);
         }
 
