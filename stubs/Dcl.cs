@@ -45,7 +45,7 @@ namespace DRAVEVIO.Robotics.Dcl {
 
         internal static void RaiseKey(string name) {
             FieldInfo field = typeof(DeviceServer).GetField("Key" + name, BindingFlags.NonPublic | BindingFlags.Instance);
-            if (field == null || field.FieldType != typeof(DeviceKeyEventHandler)) {
+            if (field == null) {
                 throw new ArgumentException("unknown key " + name);
             }
             foreach (DeviceServer server in Instances.ToArray()) {
