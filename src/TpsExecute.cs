@@ -786,6 +786,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                                 ExceptionHelp.HandleException(this, "_StartExcecute", e);
                             }
                         };
+                        result = StartResult.STARTED;
                         thr = new System.Threading.Thread(new System.Threading.ThreadStart(dothewait));
                         thr.IsBackground = true;
                         thr.Start();
@@ -796,8 +797,8 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     if (thr != null) {
                         // Waits 200 ms, then reads the shared static result. On a regain or
                         // out-of-path result it joins the thread so the prompt is based on the
-                        // final outcome. If Start has not returned within 200 ms, the result from
-                        // a previous start may be read instead.
+                        // final outcome. If Start has not returned within 200 ms, the plain
+                        // STARTED set before the thread began is read, and no box is opened.
                         System.Threading.Thread.Sleep(200);
                         if (result == StartResult.STARTED_REGAIN)
                             thr.Join();

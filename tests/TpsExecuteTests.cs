@@ -250,6 +250,13 @@ namespace DRAVEVIO.Robotics.Tps.Tests {
             Run("error E_ILLEGAL_CHANGE");
             Run("key Start");
             Assert.Empty(Boxes("CTRLEXEC_TXT_STARTERRORCAPTION"));
+
+            Run("result STARTED_OUT_OF_PATH");
+            Run("key Start");
+            Click(Box("VIEWRCO_TXT_PATHREMAINMSG"), "COMMON_TXT_OK");
+            Run("error E_NOT_EXECUTABLE");
+            Run("key Start");
+            Assert.Null(Box("VIEWRCO_TXT_PATHREMAINMSG"));
         }
 
         [Fact]
