@@ -737,6 +737,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     ProcessMotorOnYuMi();
 
                     ReturnCodeRobAPI execErrorCode = ReturnCodeRobAPI.RRC_OK;
+                    int handoff = 0;
                     try {
                         // The start call holds RobAPI mastership, which is released in finally
                         // only if the request succeeded. The listed RAPID and access codes are
@@ -777,6 +778,9 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                                     // to the next key press.
                                     _regainmode = RegainMode.NO_REGAIN;
                                 }
+                                // A start that returns after the 200 ms read opens its own prompt.
+                                if (System.Threading.Interlocked.Exchange(ref handoff, 1) == 2 && execErrorCode == ReturnCodeRobAPI.RRC_OK && result != StartResult.STARTED)
+                                    Invoke(new EventHandler(_showMsg), new object[] { result == StartResult.STARTED_REGAIN ? Modes.RegainRequest : result == StartResult.STARTED_REGAIN_NO_CLEAR ? Modes.RegainRequestNoClear : Modes.PathRemain, new EventArgs() });
 
                                 if (execErrorCode != ReturnCodeRobAPI.RRC_OK) {
                                     Invoke(new EventHandler(_showErrorMsg), new object[] { execErrorCode, EventArgs.Empty });
@@ -797,9 +801,11 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     if (thr != null) {
                         // Waits 200 ms, then reads the shared static result. On a regain or
                         // out-of-path result it joins the thread so the prompt is based on the
-                        // final outcome. If Start has not returned within 200 ms, the plain
-                        // STARTED set before the thread began is read, and no box is opened.
+                        // final outcome. If Start has not returned within 200 ms, the thread
+                        // opens the prompt itself when it does.
                         System.Threading.Thread.Sleep(200);
+                        if (System.Threading.Interlocked.Exchange(ref handoff, 2) == 0)
+                            return bret;
                         if (result == StartResult.STARTED_REGAIN)
                             thr.Join();
                         if (result == StartResult.STARTED_OUT_OF_PATH)

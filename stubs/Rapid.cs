@@ -44,6 +44,7 @@ namespace DRAVEVIO.Robotics.Dcl.Rapid {
         };
         private static StartResult _nextResult = StartResult.STARTED;
         private static ReturnCodeRobAPI _nextError = ReturnCodeRobAPI.RRC_OK;
+        private static int _nextDelay;
 
         public event HoldToRunChangeHandler HoldToRunChange;
 
@@ -83,22 +84,27 @@ namespace DRAVEVIO.Robotics.Dcl.Rapid {
             NetTrace.Write("Rapid.Start {0}, {1}, {2}, {3}\n", regain, check, tsp, mode);
             StartResult result;
             ReturnCodeRobAPI error;
+            int delay;
             lock (_tasks) {
                 result = _nextResult;
                 error = _nextError;
+                delay = _nextDelay;
                 _nextResult = StartResult.STARTED;
                 _nextError = ReturnCodeRobAPI.RRC_OK;
+                _nextDelay = 0;
             }
+            System.Threading.Thread.Sleep(delay);
             if (error != ReturnCodeRobAPI.RRC_OK) {
                 throw new GeneralException(error);
             }
             return result;
         }
 
-        internal static void SetNextStart(StartResult result, ReturnCodeRobAPI error) {
+        internal static void SetNextStart(StartResult result, ReturnCodeRobAPI error, int delay) {
             lock (_tasks) {
                 _nextResult = result;
                 _nextError = error;
+                _nextDelay = delay;
             }
         }
 

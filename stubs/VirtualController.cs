@@ -60,10 +60,11 @@ namespace DRAVEVIO.Robotics.Dcl {
                     Rapid.Rapid.SetTask(Word(words, 1), Parse<TaskSelectionState>(words, 2));
                     return "task " + words[1] + " " + words[2];
                 case "result":
-                    Rapid.Rapid.SetNextStart(Parse<StartResult>(words, 1), ReturnCodeRobAPI.RRC_OK);
-                    return "the next start returns " + words[1];
+                    int delay = words.Length > 2 ? int.Parse(words[2]) : 0;
+                    Rapid.Rapid.SetNextStart(Parse<StartResult>(words, 1), ReturnCodeRobAPI.RRC_OK, delay);
+                    return "the next start returns " + words[1] + " after " + delay + " ms";
                 case "error":
-                    Rapid.Rapid.SetNextStart(StartResult.STARTED, Parse<ReturnCodeRobAPI>(words, 1));
+                    Rapid.Rapid.SetNextStart(StartResult.STARTED, Parse<ReturnCodeRobAPI>(words, 1), 0);
                     return "the next start throws " + words[1];
                 case "holdtorun":
                     Rapid.Rapid.RaiseHoldToRunChange(Parse<HoldToRunEvent>(words, 1));

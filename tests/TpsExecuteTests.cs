@@ -234,6 +234,10 @@ namespace DRAVEVIO.Robotics.Tps.Tests {
             Run("result STARTED_OUT_OF_PATH");
             Run("key Start");
             Assert.NotNull(Box("VIEWRCO_TXT_PATHREMAINMSG"));
+
+            Run("result STARTED_REGAIN 500");
+            Run("key Start");
+            Assert.True(Pump(() => Box("VIEWRCO_TXT_REGAINMSG2") != null));
         }
 
         [Fact]
