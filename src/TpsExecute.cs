@@ -25,7 +25,7 @@ Description:
 namespace DRAVEVIO.Robotics.Tps.Controls {
     internal class TpsExecute : TpsControl, IPendingEventHandlerObjects {
         private bool _readyToLaunchApp;
-        private bool gTPUMessageBoxShow = false;
+        private bool _errorMsgBoxShown = false;
         private bool _active;
         private bool _OnNoTestWindowDialogShown;
         private bool _OnNoTasksWindowDialogShown;
@@ -145,7 +145,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     _iKeyHold2RunPressedCounter         = 0;
                     _bKeyHold2RunStarted                = false;
                     System.Threading.TimerCallback tc   = new System.Threading.TimerCallback(_KeyHold2RunTimerFunc);
-                    _pressedKeyHold2RunTimerFunc        = new System.Threading.Timer(tc, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                    _pressedKeyHold2RunTimer            = new System.Threading.Timer(tc, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                     _evntHold2Run                       = new System.Threading.AutoResetEvent(false);
                     _hold2RunHandlerThread              = new System.Threading.Thread(new System.Threading.ThreadStart(_hold2RunHandler));
                     _hold2RunHandlerThread.Name         = "HoldToRun";
@@ -337,8 +337,8 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         if (_evntHold2RunThreadTerminated != null) {
                             _evntHold2RunThreadTerminated.WaitOne();
                         }
-                        if (_pressedKeyHold2RunTimerFunc != null) {
-                            _pressedKeyHold2RunTimerFunc.Dispose();
+                        if (_pressedKeyHold2RunTimer != null) {
+                            _pressedKeyHold2RunTimer.Dispose();
                         }
                         NetTrace.Write("[TpsExecute]::Dispose. Hold2run disposed\n");
 
@@ -742,7 +742,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         // The start call holds RobAPI mastership, which is released in finally
                         // only if the request succeeded. The listed RAPID and access codes are
                         // kept for the user message. Other errors go to the exception handler.
-                        System.Threading.ThreadStart dothewait = () => {
+                        System.Threading.ThreadStart runStart = () => {
                             try {
                                 bool requested = false;
                                 try {
@@ -791,7 +791,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                             }
                         };
                         result = StartResult.STARTED;
-                        thr = new System.Threading.Thread(new System.Threading.ThreadStart(dothewait));
+                        thr = new System.Threading.Thread(new System.Threading.ThreadStart(runStart));
                         thr.IsBackground = true;
                         thr.Start();
                         bret = true;
@@ -1049,12 +1049,12 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
 
         /// <summary>
         /// Maps the start error code to a message. Illegal change and illegal regain are not shown.
-        /// Unlisted codes get the generic text. gTPUMessageBoxShow allows only one error box until
+        /// Unlisted codes get the generic text. _errorMsgBoxShown allows only one error box until
         /// it is closed.
         /// </summary>
         private void _showErrorMsg(object errorCode, EventArgs e) {
             try {
-                bool gTPUMessageBoxShowFlag = true;
+                bool showErrorMsgBox = true;
                 ReturnCodeRobAPI code = (ReturnCodeRobAPI)errorCode;
 
                 string title = _tpsRM.GetString("CTRLEXEC_TXT_STARTERRORCAPTION");
@@ -1109,7 +1109,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         break;
                     case ReturnCodeRobAPI.E_ILLEGAL_CHANGE:
                     case ReturnCodeRobAPI.E_ILLEGAL_REGAIN:
-                        gTPUMessageBoxShowFlag = false;
+                        showErrorMsgBox = false;
                         break;
                     case ReturnCodeRobAPI.E_ACCESS_DENIED:
                         message = _tpsRM.GetString("VIEWUAS_TXT_ACCDENIEDMSG");
@@ -1121,8 +1121,8 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         message = _tpsRM.GetString("CTRLEXEC_TXT_STARTERRORMSG11");
                         break;
                 }
-                if (gTPUMessageBoxShowFlag && gTPUMessageBoxShow == false) {
-                    gTPUMessageBoxShow = true;
+                if (showErrorMsgBox && _errorMsgBoxShown == false) {
+                    _errorMsgBoxShown = true;
                     GTPUMessageBox.Show(null, new MessageBoxEventHandler(showErrorMsg_Closed)
                                                     , message, title
                                                     , MessageBoxIcon.Error
@@ -1130,13 +1130,13 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 }
 
             } catch (Exception ex) {
-                gTPUMessageBoxShow = false;
+                _errorMsgBoxShown = false;
                 ExceptionHelp.HandleException(this, "_showErrorMsg", ex);
             }
         }
 
         private void showErrorMsg_Closed(object sender, MessageBoxEventArgs e) {
-                gTPUMessageBoxShow = false;
+                _errorMsgBoxShown = false;
             }
 
         /// <summary>
@@ -1242,8 +1242,8 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         }
 
         private void SetHold2RunTimer(int value) {
-            if (_pressedKeyHold2RunTimerFunc != null)
-                _pressedKeyHold2RunTimerFunc.Change(value, value);
+            if (_pressedKeyHold2RunTimer != null)
+                _pressedKeyHold2RunTimer.Change(value, value);
         }
 
         private void _OnPlay() {
@@ -1399,17 +1399,17 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         /// </summary>
         private void _OnKeyHold2Run() {
             try {
-                bool bret = false;
-                int iTmp = -1;
+                bool atCap = false;
+                int pressedCounter = -1;
                 lock (this) {
                     if (_iKeyHold2RunPressedCounter < 2)
                         _iKeyHold2RunPressedCounter++;
                     else
-                        bret = true;
-                    iTmp = _iKeyHold2RunPressedCounter;
+                        atCap = true;
+                    pressedCounter = _iKeyHold2RunPressedCounter;
                 }
-                if (bret)
-                    NetTrace.Write("[TpsExecute]::_OnKeyHold2Run Invalid counter value {0}\n", iTmp);
+                if (atCap)
+                    NetTrace.Write("[TpsExecute]::_OnKeyHold2Run Invalid counter value {0}\n", pressedCounter);
                 _evntHold2Run.Set();
             } catch (GeneralException ge) {
                 ExceptionHelp.ReThrowException(this, "_OnKeyHold2Run", ge);
@@ -1439,7 +1439,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         // State shared by the hold to run handler thread, the timer and the key events
         private int                                 _iKeyHold2RunPressedCounter;
         private bool                                _bKeyHold2RunStarted;
-        private System.Threading.Timer              _pressedKeyHold2RunTimerFunc;
+        private System.Threading.Timer              _pressedKeyHold2RunTimer;
         private System.Threading.Thread             _hold2RunHandlerThread;
         private System.Threading.AutoResetEvent     _evntHold2Run;
         private bool                                _bEndHold2Run;
@@ -1455,19 +1455,19 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         /// </summary>
         private void _hold2RunHandler() {
             try {
-                int iTmp = 0;
+                int pressedCounter = 0;
                 // _bEndHold2Run is read without a lock, so Dispose must set it before calling
                 // Set(). Otherwise this thread can wait forever and Dispose then blocks on
                 // _evntHold2RunThreadTerminated.
                 while (!_bEndHold2Run) {
                     _evntHold2Run.WaitOne();
                     lock (this) {
-                        iTmp = _iKeyHold2RunPressedCounter;
+                        pressedCounter = _iKeyHold2RunPressedCounter;
                     }
                     // Checked again after the wake, because Dispose sets the end flag and then
                     // signals this same event.
                     if (!_bEndHold2Run) {
-                        if (iTmp > 0) {
+                        if (pressedCounter > 0) {
                             if (!_bKeyHold2RunStarted) {
                                 // The period is set before Start is sent, so ResendStep begins 700
                                 // ms after the first command. Example: a key held for 2 s gives
