@@ -48,7 +48,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         private TpsProgrammableKeys      _progKeys;
         
         private ITafSite               _itafSite;
-        private TacContainerContext    _tacContainerContxt;
+        private TacContainerContext    _tacContainerContext;
 
         private Control                _msgBoxHold2Run;
         private Control                _msgBoxRegain;
@@ -64,7 +64,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         private TafReflectionMessage     mechsMsg;
         private TafReflectionMessage     coordMsg;
         private TafReflectionMessage     bladeMsg;
-        private TafReflectionMessage     GridMsg;
+        private TafReflectionMessage     gridMsg;
 
         private static StartResult       result;
         private IOSystem                 _dclIO;
@@ -151,7 +151,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     _hold2RunHandlerThread.Name         = "HoldToRun";
                     _hold2RunHandlerThread.Start();
                     if (DclBase.Platform == DevicePlatform.PC_SIMULATION) {
-                        _bSubsribed4Hold2Run            = true;
+                        _bSubscribed4Hold2Run           = true;
                         _devServer.KeyHoldToRun1        += new DeviceKeyEventHandler(_OnKeyHold2Run);
                         _devServer.KeyHoldToRun2        += new DeviceKeyEventHandler(_OnKeyHold2Run);
                         _devServer.KeyHoldToRun1Released+= new DeviceKeyEventHandler(_OnKeyHold2RunReleased);
@@ -162,7 +162,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         mechsMsg = new TafReflectionMessage("JOGGINGKEYS", "CHANGE_MECH", this);
                         coordMsg = new TafReflectionMessage("JOGGINGKEYS", "CHANGE_LR", this);
                         bladeMsg = new TafReflectionMessage("JOGGINGKEYS", "CHANGE_A12", this);
-                        GridMsg = new TafReflectionMessage("JOGGINGKEYS", "CHANGE_INCREMENT", this);
+                        gridMsg = new TafReflectionMessage("JOGGINGKEYS", "CHANGE_INCREMENT", this);
                         _devServer.KeyMechsRelease           += new DeviceKeyEventHandler(OnKeyMechsRelease);
                         _devServer.KeyMotionModeLRRelease    += new DeviceKeyEventHandler(OnKeyMotionModeLRRelease);
                         _devServer.KeyMotionModeA12Release   += new DeviceKeyEventHandler(OnKeyMotionModeA12Release);
@@ -259,7 +259,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
 
         private void OnKeyIncrementRelease() {
             try {
-                TafReflector.SendTafReflectorMessage(GridMsg);
+                TafReflector.SendTafReflectorMessage(gridMsg);
             }
             catch (GeneralException ex) {
                 ExceptionHelp.ReThrowException(this, "OnKeyIncrementRelease", ex);
@@ -320,8 +320,8 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                             _devServer.KeyUser4         -= new DeviceKeyEventHandler(_OnKeyUser4);
                             _devServer.KeyUser4Released -= new DeviceKeyEventHandler(_OnKeyUser4Released);
                             lock (this) {
-                                if (_bSubsribed4Hold2Run) {
-                                    _bSubsribed4Hold2Run = false;
+                                if (_bSubscribed4Hold2Run) {
+                                    _bSubscribed4Hold2Run = false;
                                     _devServer.KeyHoldToRun1Released-= new DeviceKeyEventHandler(_OnKeyHold2RunReleased);
                                     _devServer.KeyHoldToRun2Released-= new DeviceKeyEventHandler(_OnKeyHold2RunReleased);
                                     _devServer.KeyHoldToRun1        -= new DeviceKeyEventHandler(_OnKeyHold2Run);
@@ -433,7 +433,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 string instruction = text.Remove(0, text.IndexOf("\n"));
 
                 if (instruction.Length > maxLength) {
-                    int lenght = 0;
+                    int length = 0;
                     string splitStr = ",";
                     string splitLine = "\\";
                     string[] line = null;
@@ -448,18 +448,18 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         line = row.Split(splitLine.ToCharArray());
                         
                         foreach (string seg in line) {
-                            if ((lenght + seg.Length + 1) > maxLength) {
+                            if ((length + seg.Length + 1) > maxLength) {
                                 if (result.ToString().EndsWith("\\")) {
                                     result.Remove(result.Length - 1, 1);
                                     result.Append("\n\\");
                                 } else {
                                     result.Append("\n");
                                 }
-                                lenght = 0;
+                                length = 0;
                             }
                             result.Append(seg);
-                            if (!seg.EndsWith(",") && !seg.EndsWith(";")) { result.Append("\\"); lenght++; }
-                            lenght += seg.Length;
+                            if (!seg.EndsWith(",") && !seg.EndsWith(";")) { result.Append("\\"); length++; }
+                            length += seg.Length;
                         }
                     }
                     result.Append("\n");
@@ -560,25 +560,25 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         /// </summary>
         private void _closeMessageBox() {
             try {
-                _itafSite.GetContainerContext(_parent, out _tacContainerContxt);
+                _itafSite.GetContainerContext(_parent, out _tacContainerContext);
                 Object eventArgs;
                 if (_msgBoxHold2Run != null) {
-                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContxt, _msgBoxHold2Run, out eventArgs);
+                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContext, _msgBoxHold2Run, out eventArgs);
                     _msgBoxHold2Run.Dispose();
                     _msgBoxHold2Run = null;
                 }
                 if (_msgBoxRegain != null) {
-                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContxt, _msgBoxRegain, out eventArgs);
+                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContext, _msgBoxRegain, out eventArgs);
                     _msgBoxRegain.Dispose();
                     _msgBoxRegain = null;
                 }
                 if (_msgBoxSimulate != null) {
-                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContxt, _msgBoxSimulate, out eventArgs);
+                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContext, _msgBoxSimulate, out eventArgs);
                     _msgBoxSimulate.Dispose();
                     _msgBoxSimulate = null;
                 }
                 if (_msgBoxPathRemain != null) {
-                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContxt, _msgBoxPathRemain, out eventArgs);
+                    ((ITafTPDialogSite)_itafSite).CloseDialog(ref _tacContainerContext, _msgBoxPathRemain, out eventArgs);
                     _msgBoxPathRemain.Dispose();
                     _msgBoxPathRemain = null;
                 }
@@ -1444,7 +1444,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         private System.Threading.AutoResetEvent     _evntHold2Run;
         private bool                                _bEndHold2Run;
         private System.Threading.ManualResetEvent   _evntHold2RunThreadTerminated;
-        private bool                                _bSubsribed4Hold2Run;
+        private bool                                _bSubscribed4Hold2Run;
 
         /// <summary>
         /// Worker loop for hold-to-run, woken by _evntHold2Run. On each wake it reads the press
@@ -1503,10 +1503,10 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 try {
                     // Cleanup objects
                     lock (this) {
-                        // _bSubsribed4Hold2Run is tested and cleared under the lock so that this
+                        // _bSubscribed4Hold2Run is tested and cleared under the lock so that this
                         // block and Dispose never unsubscribe twice.
-                        if (_bSubsribed4Hold2Run) {
-                            _bSubsribed4Hold2Run = false;
+                        if (_bSubscribed4Hold2Run) {
+                            _bSubscribed4Hold2Run = false;
                             _devServer.KeyHoldToRun1Released -= new DeviceKeyEventHandler(_OnKeyHold2RunReleased);
                             _devServer.KeyHoldToRun2Released -= new DeviceKeyEventHandler(_OnKeyHold2RunReleased);
                             _devServer.KeyHoldToRun1 -= new DeviceKeyEventHandler(_OnKeyHold2Run);
