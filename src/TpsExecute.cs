@@ -81,8 +81,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         {
             get
             {
-                Controller.OperatingModeType opmode = _dclController.OperatingMode;
-                return IsHoldToRunActive(opmode);
+                return IsHoldToRunActive(_dclController.OperatingMode);
             }
         }
 
@@ -144,8 +143,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     _evntHold2RunThreadTerminated       = new System.Threading.ManualResetEvent(false);
                     _iKeyHold2RunPressedCounter         = 0;
                     _bKeyHold2RunStarted                = false;
-                    System.Threading.TimerCallback tc   = new System.Threading.TimerCallback(_KeyHold2RunTimerFunc);
-                    _pressedKeyHold2RunTimer            = new System.Threading.Timer(tc, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                    _pressedKeyHold2RunTimer            = new System.Threading.Timer(new System.Threading.TimerCallback(_KeyHold2RunTimerFunc), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                     _evntHold2Run                       = new System.Threading.AutoResetEvent(false);
                     _hold2RunHandlerThread              = new System.Threading.Thread(new System.Threading.ThreadStart(_hold2RunHandler));
                     _hold2RunHandlerThread.Name         = "HoldToRun";
@@ -763,7 +761,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                                        || code == ReturnCodeRobAPI.E_EXECUTION_SCOPE || code == ReturnCodeRobAPI.E_RAPID_QUOTA
                                        || code == ReturnCodeRobAPI.E_OP_NOT_ALLOWED) {
                                         
-                                        execErrorCode = (ReturnCodeRobAPI)ex.HResult;
+                                        execErrorCode = code;
                                     }
                                     else
                                         ExceptionHelp.HandleException(this, "_StartExecute", ex);
@@ -791,7 +789,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                             }
                         };
                         result = StartResult.STARTED;
-                        thr = new System.Threading.Thread(new System.Threading.ThreadStart(runStart));
+                        thr = new System.Threading.Thread(runStart);
                         thr.IsBackground = true;
                         thr.Start();
                         bret = true;
@@ -1040,8 +1038,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         }
         private void _showMsg(object sender, EventArgs e) {
             try {
-                Modes mode = (Modes)sender;
-                _launchMessageBox(mode);
+                _launchMessageBox((Modes)sender);
             } catch (Exception ex) {
                 ExceptionHelp.HandleException(this, "_showMsg", ex);
             }
