@@ -1477,10 +1477,10 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         }
                         else {
                             if (_bKeyHold2RunStarted) {
-                                // Passing -1 to Change stops the timer (Timeout.Infinite). The
-                                // started flag is cleared under the lock that the timer callback
-                                // also takes, so no ResendStep can follow this Stop.
-                                SetHold2RunTimer(-1);
+                                // Timeout.Infinite stops the timer. The started flag is cleared
+                                // under the lock that the timer callback also takes, so no
+                                // ResendStep can follow this Stop.
+                                SetHold2RunTimer(System.Threading.Timeout.Infinite);
                                 lock (this) {
                                     _bKeyHold2RunStarted = false;
                                 }
@@ -1533,7 +1533,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     else {
                         // After shutdown has begun, the timer stops itself rather than calling
                         // into Rapid.
-                        SetHold2RunTimer(-1);
+                        SetHold2RunTimer(System.Threading.Timeout.Infinite);
                     }
                 }
             } catch (Exception ex) {
