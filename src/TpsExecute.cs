@@ -30,7 +30,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         private bool _OnNoTestWindowDialogShown;
         private bool _OnNoTasksWindowDialogShown;
 
-        private DRAVEVIO.Robotics.Tps.Resources.TpsResourceManager _tpsRM;
+        private TpsResourceManager _tpsRM;
         
         private RegainMode               _regainmode;
         private StartCheck               _startCheck;
@@ -100,10 +100,10 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 _parent                 = parent;
                 _itafSite               = tafSite;
                 _regainmode             = RegainMode.NO_REGAIN;
-                _tpsRM                  = new DRAVEVIO.Robotics.Tps.Resources.TpsResourceManager();
+                _tpsRM                  = new TpsResourceManager();
                 _progKeys               = new TpsProgrammableKeys();
                 
-                _tpsFPSystemSettings    = new DRAVEVIO.Robotics.Tps.Settings.TpsFPSystemSettings(string.Empty);
+                _tpsFPSystemSettings    = new TpsFPSystemSettings(string.Empty);
 
                 _devServer              = null;
                 _dclController          = null;
@@ -176,7 +176,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 }
                 else {
                     _dclController = dclController;
-                    _dclController.StateChange += new DRAVEVIO.Robotics.Dcl.Controller.StateChangeHandler(_OnStateChanged);
+                    _dclController.StateChange += new Controller.StateChangeHandler(_OnStateChanged);
                     _dclController.OperatingModeChange += new Controller.OperatingModeChangeHandler(_onOperatingModeChanged);
                 }
                 _startCheck = StartCheck.NONE;
@@ -196,7 +196,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
 
                 // register to the Tpx events
                 _dclTpx = new Tpx();
-                _dclTpx.TpxSimEvent += new DRAVEVIO.Robotics.Dcl.Rapid.Tpx.TpxSimEventHandler(DclSimulateEvent);
+                _dclTpx.TpxSimEvent += new Tpx.TpxSimEventHandler(DclSimulateEvent);
 
                 // register so that this control can receive taf messages
                 TafReflector.SubscribeCategory(this, new TafReflectorEventHandler(TafReflector_TafReflectorMessage), new string[] { 
@@ -341,7 +341,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         NetTrace.Write("[TpsExecute]::Dispose. Hold2run disposed\n");
 
                         if (_dclController != null) {
-                            _dclController.StateChange -= new DRAVEVIO.Robotics.Dcl.Controller.StateChangeHandler(_OnStateChanged);
+                            _dclController.StateChange -= new Controller.StateChangeHandler(_OnStateChanged);
                             _dclController.OperatingModeChange -= new Controller.OperatingModeChangeHandler(_onOperatingModeChanged);
                         }
                         if (_dclRapid != null) {
@@ -351,7 +351,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                             _progKeys.Dispose();
                         }
                         if (_dclTpx != null) {
-                            _dclTpx.TpxSimEvent -= new DRAVEVIO.Robotics.Dcl.Rapid.Tpx.TpxSimEventHandler(DclSimulateEvent);
+                            _dclTpx.TpxSimEvent -= new Tpx.TpxSimEventHandler(DclSimulateEvent);
                             _dclTpx.Dispose();
                         }
                         TafReflector.UnsubscribeCategory(this, new TafReflectorEventHandler(TafReflector_TafReflectorMessage), new string[] { 
@@ -482,7 +482,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     case Modes.RegainRequestNoClear:
                         if (_msgBoxRegain == null) {
                             string[] buttonsBoxRegain = { _tpsRM.GetString("COMMON_TXT_OK"), _tpsRM.GetString("COMMON_TXT_CANCEL") };
-                            GTPUMessageBox.Show(null, new DRAVEVIO.Robotics.Tps.Windows.Forms.MessageBoxEventHandler(MsgBoxRegainRequest_Closed)
+                            GTPUMessageBox.Show(null, new MessageBoxEventHandler(MsgBoxRegainRequest_Closed)
                                                             , _tpsRM.GetString("VIEWRCO_TXT_REGAINMSG"), _tpsRM.GetString("VIEWRCO_TXT_REGAINMSGTITLE")
                                                             , _tpsRM.GetImage("tpu-information32.png")
                                                             , buttonsBoxRegain, out _msgBoxRegain);
@@ -491,7 +491,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     case Modes.RegainRequest:
                         if (_msgBoxRegain == null) {
                             string[] buttonsBoxRegain = { _tpsRM.GetString("COMMON_TXT_YES"), _tpsRM.GetString("COMMON_TXT_NO"), _tpsRM.GetString("COMMON_TXT_CANCEL") };
-                            GTPUMessageBox.Show(null, new DRAVEVIO.Robotics.Tps.Windows.Forms.MessageBoxEventHandler(MsgBoxRegainRequest_Closed)
+                            GTPUMessageBox.Show(null, new MessageBoxEventHandler(MsgBoxRegainRequest_Closed)
                                                             , _tpsRM.GetString("VIEWRCO_TXT_REGAINMSG2"), _tpsRM.GetString("VIEWRCO_TXT_REGAINMSGTITLE")
                                                             , _tpsRM.GetImage("tpu-information32.png")
                                                             , buttonsBoxRegain, out _msgBoxRegain);
@@ -519,10 +519,10 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                         if (_msgBoxSimulate == null && _latestSimulationEvent != null) {
                             string message = _trimSimMsgToMsgBox(_latestSimulationEvent.Text);
                             string taskName = GetTaskName(_latestSimulationEvent.TaskNumber, _dclRapid.Tasks);
-                            string msgInfo = System.String.Format(_tpsRM.GetString("VIEWRCO_TXT_SIMINSTRMSG"), message, taskName);
+                            string msgInfo = String.Format(_tpsRM.GetString("VIEWRCO_TXT_SIMINSTRMSG"), message, taskName);
                             string title = _tpsRM.GetString("VIEWRCO_TXT_SIMINSTRTITLE");
                             string[] buttons = { _tpsRM.GetString("COMMON_TXT_YES"), _tpsRM.GetString("COMMON_TXT_NO") };
-                            GTPUMessageBox.Show(null, new DRAVEVIO.Robotics.Tps.Windows.Forms.MessageBoxEventHandler(MsgBoxSimulate_Closed)
+                            GTPUMessageBox.Show(null, new MessageBoxEventHandler(MsgBoxSimulate_Closed)
                                                             , msgInfo, title
                                                             , _tpsRM.GetImage("tpu-information32.png")
                                                             , buttons, out _msgBoxSimulate);
@@ -539,11 +539,11 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         /// </summary>
         private string GetTaskName(string id, TaskInfo[] tasks) {
             string taskName = "<Unknown>";
-            int taskId = System.Convert.ToInt32(id);
+            int taskId = Convert.ToInt32(id);
             Task task;
             
             foreach (TaskInfo tInfo in tasks) {
-                task = DRAVEVIO.Robotics.Dcl.Rapid.Rapid.GetTaskReference(tInfo.Name);
+                task = Rapid.GetTaskReference(tInfo.Name);
                 if (task != null && task.Number == taskId) {
                     taskName = task.Name;
                     break;
@@ -873,7 +873,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                     }
                 }
             }
-            catch (System.Exception e) {
+            catch (Exception e) {
                 ExceptionHelp.GenerateException(this, "_ActiveTasks", e);
             }
             return bret;
@@ -971,7 +971,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 Cursor.Current = Cursors.WaitCursor;
                 if (mode == Controller.OperatingModeType.UNDEFINED)
                     mode = _dclController.OperatingMode;
-                DRAVEVIO.Robotics.Tps.Settings.TpsFPSystemSettings fpSettings = new TpsFPSystemSettings(string.Empty);
+                TpsFPSystemSettings fpSettings = new TpsFPSystemSettings(string.Empty);
 
                 // Everytime program terminates we launch appropriate view.
                 string view = string.Empty;
@@ -1000,7 +1000,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                             _itafSite.LaunchTPAppControl(ref tacLaunchInfo, out launchedContext);
                         }
                         catch (Exception launchEx) {
-                            FPLog.Add(new DRAVEVIO.Robotics.Dcl.FPLogMsg {
+                            FPLog.Add(new FPLogMsg {
                                 TitleResource = "STBEVT_TXT_STARTVIEWPRBLM",
                                 Title = null,
                                 DescriptionInfoResource = "STBEVT_TXT_ERRORCREATEOBJECT",
@@ -1148,7 +1148,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
                 }
                 else if (e.DialogResult == DialogResult.No) {
                     string[] buttonsBoxRegain = { _tpsRM.GetString("COMMON_TXT_YES"), _tpsRM.GetString("COMMON_TXT_NO"), _tpsRM.GetString("COMMON_TXT_CANCEL") };
-                    GTPUMessageBox.Show(null, new DRAVEVIO.Robotics.Tps.Windows.Forms.MessageBoxEventHandler(MsgBoxRegainRequest2_Closed)
+                    GTPUMessageBox.Show(null, new MessageBoxEventHandler(MsgBoxRegainRequest2_Closed)
                                                     , _tpsRM.GetString("VIEWRCO_TXT_REGAINWARNINGMSG"), _tpsRM.GetString("VIEWRCO_TXT_REGAINMSGTITLE")
                                                     , _tpsRM.GetImage("tpu-information32.png")
                                                     , buttonsBoxRegain, out _msgBoxRegain);
@@ -1774,7 +1774,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls {
         void IPendingEventHandlerObjects.AddPendingObject(object obj) {
             lock (_lockPendingObjects) {
                 if (this._pendingObjects == null)
-                    this._pendingObjects = new System.Collections.ArrayList();
+                    this._pendingObjects = new ArrayList();
                 this._pendingObjects.Add(obj);
             }
         }
